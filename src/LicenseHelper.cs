@@ -97,36 +97,42 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal void SetRetryCount(int count)
         {
+            retryCount = count;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal int GetRetryCount()
         {
-            return 0;
+            return retryCount;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal int GetCheckValue(int value)
         {
-            return 0;
+            return (int)(GetRandomScale() * value);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal int ComputeOffset(int value, int shift)
         {
-            return 0;
+            return value << shift;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal int ComputeMask(int value, int bits)
         {
-            return 0;
+            return (int)(value & ((1L << bits) - 1));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal double GetRandomScale()
         {
-            return LicenseConstants.fieldimpl13;
+            uint t = seedOne ^ (seedOne << 11);
+            seedOne = seedTwo;
+            seedTwo = seedThree;
+            seedThree = seedFour;
+            seedFour = seedFour ^ (seedFour >> 19) ^ t ^ (t >> 8);
+            return seedFour * InvTwoPow32;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -155,6 +161,11 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void ResetState()
         {
+            seedOne = (uint)Environment.TickCount;
+            seedTwo = MixConstantA;
+            seedThree = MixConstantB;
+            seedFour = MixConstantC;
+            retryCount = 0;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -327,6 +338,7 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public LicenseHelper()
         {
+            ResetState();
         }
 
         /// <summary>
@@ -373,6 +385,7 @@ namespace Licensing
         private uint seedFour;
         private uint seedFive;
         private uint seedSix;
+        private int retryCount;
         /// <summary>
         /// The static key and signature bytes are shared process-wide, so assigning them from one
         /// instance changes what every instance sees.
