@@ -9,6 +9,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
+using System.IO;
+using Microsoft.Win32;
 
 
 
@@ -91,7 +93,7 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
         {
-            return null;
+            return CreateLicense(context, type, instance, allowExceptions, true, true, true, LicenseKey2, LicenseeName, LicenseKeyBytes, !allowExceptions);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -138,24 +140,50 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal void ApplyLicenseData(byte[] data)
         {
+            string[] lines = Encoding.UTF8.GetString(data).Split('\n');
+            LicenseeName = lines[0].Trim();
+            LicenseKey2 = lines[1].Trim();
+            SignatureBytes = Convert.FromBase64String(lines[2].Trim());
+            LicenseKeyBytes = Encoding.UTF8.GetBytes(FormatLicenseText(LicenseeName, LicenseKey2));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal uint GetLicenseFlags()
         {
-            return 0;
+            uint flags = 0;
+            if (LicenseKey2 != null)
+            {
+                flags |= ModeOne;
+            }
+            if (LicenseKeyBytes != null && SignatureBytes != null)
+            {
+                flags |= ModeTwo;
+            }
+            return flags;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal int GetStatus()
         {
-            return 0;
+            if (LicenseKeyBytes == null || SignatureBytes == null)
+            {
+                return (int)StateOne;
+            }
+            if (PublicKeyBlob == null)
+            {
+                return (int)StateTwo;
+            }
+            if (!VerifySignature(LoadRsaKey(Encoding.UTF8.GetString(PublicKeyBlob)), LicenseKeyBytes, SignatureBytes))
+            {
+                return (int)StateThree;
+            }
+            return (int)StateFour;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal bool IsLicenseValid()
         {
-            return true;
+            return GetStatus() == StateFour;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -171,19 +199,82 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal License CreateLicense(LicenseContext context, Type type, object instance, bool allowExceptions, bool checkDesignTime, bool checkRuntime, bool showMessage, string key, string name, byte[] data, bool silent)
         {
+            bool designTime = context != null && context.UsageMode == LicenseUsageMode.Designtime;
+            if (context != null && !designTime && checkRuntime)
+            {
+                string savedKey = context.GetSavedLicenseKey(type, null);
+                if (savedKey != null)
+                {
+                    key = savedKey;
+                }
+            }
+            if (data == null)
+            {
+                byte[] fileData = ReadKeyFile(GetResourceName(type.Assembly, type));
+                if (fileData != null)
+                {
+                    ApplyLicenseData(fileData);
+                }
+                data = LicenseKeyBytes;
+            }
+            if (key == null)
+            {
+                key = LicenseKey2;
+            }
+            if (name == null)
+            {
+                name = LicenseeName;
+            }
+            if (IsTypeLicensed(type, key) && IsLicenseValid() && StructuralComparisons.StructuralEqualityComparer.Equals(data, Encoding.UTF8.GetBytes(FormatLicenseText(name, key))))
+            {
+                if (designTime && checkDesignTime)
+                {
+                    context.SetSavedLicenseKey(type, key);
+                }
+                return new HelperLicense(key);
+            }
+            SetRetryCount(GetRetryCount() + 1);
+            LicenseException error = instance == null ? new LicenseException(type) : new LicenseException(type, instance);
+            if (!silent)
+            {
+                if (showMessage)
+                {
+                    ShowMessage(error.Message);
+                }
+                if (allowExceptions)
+                {
+                    throw error;
+                }
+            }
             return null;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal string GetResourceName(Assembly assembly, Type type)
         {
-            return "";
+            if (ResourceCache == null)
+            {
+                ResourceCache = new SortedList();
+            }
+            string path = (string)ResourceCache[type.FullName];
+            if (path == null)
+            {
+                path = Path.Combine(Path.GetDirectoryName(assembly.Location), type.FullName + ".lic");
+                ResourceCache[type.FullName] = path;
+            }
+            return path;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal bool IsTypeLicensed(Type type, string key)
         {
-            return true;
+            string normalized = NormalizeKey(key);
+            if (normalized.Length <= 8)
+            {
+                return false;
+            }
+            string body = normalized.Substring(0, normalized.Length - 8);
+            return normalized.Substring(body.Length) == ComputeChecksum(body, ProductCode, type.FullName).ToString("X8");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -195,6 +286,7 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void ShowMessage(string message)
         {
+            MessageBox.Show(message);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -206,7 +298,17 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string TransformKey(string key)
         {
-            return "";
+            string normalized = NormalizeKey(key);
+            StringBuilder result = new StringBuilder();
+            for (int i = 0; i < normalized.Length; i += 4)
+            {
+                if (i > 0)
+                {
+                    result.Append('-');
+                }
+                result.Append(normalized.Substring(i, Math.Min(4, normalized.Length - i)));
+            }
+            return result.ToString();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -218,7 +320,18 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string NormalizeKey(string key)
         {
-            return "";
+            StringBuilder result = new StringBuilder();
+            if (key != null)
+            {
+                foreach (char c in key)
+                {
+                    if (char.IsLetterOrDigit(c))
+                    {
+                        result.Append(char.ToUpperInvariant(c));
+                    }
+                }
+            }
+            return result.ToString();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -236,43 +349,69 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static uint ComputeHash(string text, string prefix, string suffix)
         {
-            return 0;
+            using (SHA256 sha = SHA256.Create())
+            {
+                return BitConverter.ToUInt32(sha.ComputeHash(Encoding.UTF8.GetBytes(prefix + text + suffix)), 0);
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string ReadValue(string section, string key)
         {
-            return "";
+            using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\" + section))
+            {
+                object value = registryKey == null ? null : registryKey.GetValue(key);
+                if (value == null)
+                {
+                    return "";
+                }
+                return value.ToString();
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static RSA LoadRsaKey(string keyXml)
         {
-            return null;
+            RSA rsa = new RSACryptoServiceProvider();
+            rsa.FromXmlString(keyXml);
+            return rsa;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool VerifySignature(RSA rsa, byte[] data, byte[] signature)
         {
-            return true;
+            return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static byte[] ReadKeyFile(string path)
         {
-            return null;
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            return File.ReadAllBytes(path);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string ConcatenateParts(string first, string second)
         {
-            return "";
+            if (string.IsNullOrEmpty(first))
+            {
+                return second;
+            }
+            return first + "|" + second;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static uint ComputeChecksum(string text, string prefix, string suffix)
         {
-            return 0;
+            uint hash = 2166136261U;
+            foreach (char c in prefix + text + suffix)
+            {
+                hash = (hash ^ c) * 16777619U;
+            }
+            return hash;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -296,7 +435,7 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string FormatLicenseText(string name, string key)
         {
-            return "";
+            return ConcatenateParts(name, NormalizeKey(key));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -412,5 +551,27 @@ namespace Licensing
         private static bool hasCachedDiskSerial;
         private static string cachedBiosSerial;
         private static bool hasCachedBiosSerial;
+    }
+
+    /// <summary>
+    /// The licence that CreateLicense grants: it holds the key that passed the check.
+    /// </summary>
+    internal class HelperLicense : License
+    {
+        private string key;
+
+        internal HelperLicense(string key)
+        {
+            this.key = key;
+        }
+
+        public override string LicenseKey
+        {
+            get { return key; }
+        }
+
+        public override void Dispose()
+        {
+        }
     }
 }
