@@ -29,6 +29,7 @@ namespace Example
                 Console.WriteLine(e.Message);
             }
             Console.WriteLine("Status: " + new LicenseHelper().GetStatus());
+            Console.WriteLine("Machine code: " + LicenseHelper.BuildLicenseString(true, true, true, true, true, true));
         }
     }
 }

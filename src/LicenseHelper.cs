@@ -11,6 +11,8 @@ using System.Security;
 using System.Security.Cryptography;
 using System.IO;
 using Microsoft.Win32;
+using System.Net;
+using System.Net.NetworkInformation;
 
 
 
@@ -292,7 +294,12 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetMachineName()
         {
-            return "";
+            if (!hasCachedMachineId)
+            {
+                cachedMachineId = Environment.MachineName;
+                hasCachedMachineId = true;
+            }
+            return cachedMachineId;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -314,7 +321,32 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string BuildLicenseString(bool useProcessor, bool useBios, bool useDisk, bool useAdapter, bool useHost, bool useUser)
         {
-            return "";
+            string result = "";
+            if (useProcessor)
+            {
+                result = ConcatenateParts(result, GetProcessorId());
+            }
+            if (useBios)
+            {
+                result = ConcatenateParts(result, GetBiosSerial());
+            }
+            if (useDisk)
+            {
+                result = ConcatenateParts(result, GetVolumeSerial());
+            }
+            if (useAdapter)
+            {
+                result = ConcatenateParts(result, GetMacAddress());
+            }
+            if (useHost)
+            {
+                result = ConcatenateParts(result, GetHostName());
+            }
+            if (useUser)
+            {
+                result = ConcatenateParts(result, GetUserName());
+            }
+            return result;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -337,13 +369,23 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetProcessorId()
         {
-            return "";
+            if (!hasCachedProcessorId)
+            {
+                cachedProcessorId = GetWmiProperty(QueryWmi("SELECT ProcessorId FROM Win32_Processor"), "ProcessorId");
+                hasCachedProcessorId = true;
+            }
+            return cachedProcessorId;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetBiosSerial()
         {
-            return "";
+            if (!hasCachedBiosSerial)
+            {
+                cachedBiosSerial = GetWmiProperty(QueryWmi("SELECT SerialNumber FROM Win32_BIOS"), "SerialNumber");
+                hasCachedBiosSerial = true;
+            }
+            return cachedBiosSerial;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -417,19 +459,37 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetMacAddress()
         {
-            return "";
+            if (!hasCachedAdapterAddress)
+            {
+                cachedAdapterAddress = "";
+                foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                    {
+                        cachedAdapterAddress = adapter.GetPhysicalAddress().ToString();
+                        break;
+                    }
+                }
+                hasCachedAdapterAddress = true;
+            }
+            return cachedAdapterAddress;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetHostName()
         {
-            return "";
+            if (!hasCachedHostName)
+            {
+                cachedHostName = Dns.GetHostName();
+                hasCachedHostName = true;
+            }
+            return cachedHostName;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetOsVersion()
         {
-            return "";
+            return Environment.OSVersion.VersionString;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -441,37 +501,50 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetWmiProperty(ManagementObjectCollection items, string propertyName)
         {
+            foreach (ManagementBaseObject item in items)
+            {
+                object value = item[propertyName];
+                if (value != null)
+                {
+                    return value.ToString();
+                }
+            }
             return "";
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static ManagementObjectCollection QueryWmi(string query)
         {
-            return null;
+            return new ManagementObjectSearcher(query).Get();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetCpuId()
         {
-            return "";
+            return GetProcessorId();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetVolumeSerial()
         {
-            return "";
+            if (!hasCachedDiskSerial)
+            {
+                cachedDiskSerial = GetWmiProperty(QueryWmi("SELECT VolumeSerialNumber FROM Win32_LogicalDisk"), "VolumeSerialNumber");
+                hasCachedDiskSerial = true;
+            }
+            return cachedDiskSerial;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetUserName()
         {
-            return "";
+            return Environment.UserName;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetDomainName()
         {
-            return "";
+            return Environment.UserDomainName;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
