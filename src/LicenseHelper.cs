@@ -294,12 +294,12 @@ namespace Licensing
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static string GetMachineName()
         {
-            if (!hasCachedMachineId)
+            if (!hasCachedMachineName)
             {
-                cachedMachineId = Environment.MachineName;
-                hasCachedMachineId = true;
+                cachedMachineName = Environment.MachineName;
+                hasCachedMachineName = true;
             }
-            return cachedMachineId;
+            return cachedMachineName;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -612,8 +612,8 @@ namespace Licensing
         /// Each cached value has a bool beside it that marks it as filled. This lets a null or
         /// empty lookup result still count as cached instead of being queried again.
         /// </summary>
-        private static string cachedMachineId;
-        private static bool hasCachedMachineId;
+        private static string cachedMachineName;
+        private static bool hasCachedMachineName;
         private static string cachedHostName;
         private static bool hasCachedHostName;
         private static string cachedAdapterAddress;
